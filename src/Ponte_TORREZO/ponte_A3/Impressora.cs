@@ -362,7 +362,7 @@ namespace Ponte_A3
                 if (dados["xml"]["nota"]["Nfce"]["dest_xNome"].Value<string>() != "" && dados["xml"]["nota"]["Nfce"]["dest_xNome"].Value<string>() !=null)
                 {
                     string cpf = dados["xml"]["nota"]["Nfce"]["dest_xNome"].Value<string>();
-                    strItens += "CPF".PadRight(48 - cpf.Length, ' ') + cpf + "\r\n";
+                    strItens += "NOME".PadRight(48 - cpf.Length, ' ') + cpf + "\r\n";
                 }
 
                 ImprimeTexto(strItens + "\r\n", "2", false, false, false, false, 0);
