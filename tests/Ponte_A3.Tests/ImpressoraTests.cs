@@ -77,6 +77,7 @@ namespace Ponte_A3.Tests
             string impresso = ImprimeBematech("/nfce", Dados("nfce"));
 
             Assert.Contains("TORREZO MATERIAIS LTDA\r\nCNPJ: 12.345.678/0001-95", impresso);
+            Assert.Contains("CEP: 01001-000", impresso);
             Assert.Contains("1   7891000100103       CIMENTO CP II 50KG", impresso);
             Assert.Contains("2   7891000200200       ARGAMASSA AC1 20KG", impresso);
             Assert.Contains(Linha("VALOR TOTAL", "R$ 40,50"), impresso);
@@ -85,7 +86,10 @@ namespace Ponte_A3.Tests
             Assert.Contains("\x1d(k\x66\01P0https://www.nfce.fazenda.sp.gov.br/qrcode?p=35261212345678000195650010000001231000001234|2|2|1|3F2A\x1d(k", impresso);
             Assert.Contains("MARIA DA SILVA", impresso);
             Assert.Contains("Prot. Autorização: 135260000012345", impresso);
+            Assert.DoesNotContain("PROCON-RJ", impresso);
             Assert.EndsWith(Corte, impresso);
+
+            Assert.Contains("   PROCON-RJ TEL: 151", ImprimeBematech("/nfce", Dados("nfce").Replace("NFe35", "NFe33")));
         }
 
         [Fact]
@@ -167,12 +171,16 @@ namespace Ponte_A3.Tests
         }
 
         [Fact]
-        public void ElginNaoInstaladaNaoImprime()
+        public void ElginIndisponivelNaoImprime()
         {
             Configura("ELGIN i7", "");
 
             Imprime("/nfce", Dados("nfce"), 500);
             Assert.Empty(Directory.GetFiles(impressoras));
+
+            Directory.CreateDirectory(Path.Combine(impressoras, "ELGIN i9"));
+            Configura("ELGIN i9", "");
+            Assert.Equal("Falha ao enviar a impressão para a impressora ELGIN i9", Imprime("/requisicao", Dados("requisicao"), 500));
         }
 
         [Fact]

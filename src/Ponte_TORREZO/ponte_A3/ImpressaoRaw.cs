@@ -58,18 +58,23 @@ namespace Ponte_A3
 
         public void closePrinter()
         {
-            if (documento.Count > 0 && OpenPrinter(impressora, out IntPtr handle, IntPtr.Zero))
+            bool enviado = documento.Count == 0;
+            if (!enviado && OpenPrinter(impressora, out IntPtr handle, IntPtr.Zero))
             {
                 if (StartDocPrinter(handle, 1, new DocInfo { pDocName = "Ponte_A3", pDatatype = "RAW" }) > 0)
                 {
                     StartPagePrinter(handle);
-                    WritePrinter(handle, documento.ToArray(), documento.Count, out int escritos);
-                    EndPagePrinter(handle);
-                    EndDocPrinter(handle);
+                    enviado = WritePrinter(handle, documento.ToArray(), documento.Count, out int escritos) && escritos == documento.Count;
+                    enviado &= EndPagePrinter(handle);
+                    enviado &= EndDocPrinter(handle);
                 }
                 ClosePrinter(handle);
             }
             documento.Clear();
+            if (!enviado)
+            {
+                throw new Exception("Falha ao enviar a impressão para a impressora " + impressora);
+            }
         }
     }
 }

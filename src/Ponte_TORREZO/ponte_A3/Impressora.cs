@@ -265,7 +265,7 @@ namespace Ponte_A3
                 string authNfce = "Prot. Autorização: " + protocolo + " - " + formataData(emissao_sefaz);
                 ImprimeTexto(authNfce.PadLeft(Convert.ToInt32((62 - authNfce.Length) / 2) + authNfce.Length, ' ') + "\r\n\n",
                     "1", false, false, false, false, 1);
-                if (atributos[0].Value.Contains("NFe41"))
+                if (atributos[0].Value.Contains("NFe33"))
                 {
                     ImprimeTexto("   PROCON-RJ TEL: 151 End: Av. Rio Branco, 25-5º andar, Centro/RJ\r\n", 
                         "1", false, false, false, false, 1);
@@ -465,7 +465,7 @@ namespace Ponte_A3
                 return "";
             }
             ulong c = Convert.ToUInt64(cep);
-            return String.Format(@"{0:0000\-000}", c);
+            return String.Format(@"{0:00000\-000}", c);
         }
 
         private string formataData(string data)
