@@ -754,7 +754,7 @@ namespace Ponte_A3
                         et["cliente"] = "_" + BitConverter.ToString(Encoding.Default.GetBytes(et["cliente"].Value<string>())).Replace('-', '_').ToLower();
                         et["endereco"] = "_" + BitConverter.ToString(Encoding.Default.GetBytes(et["endereco"].Value<string>())).Replace('-', '_').ToLower();
                         et["bairro"] = "_" + BitConverter.ToString(Encoding.Default.GetBytes(et["bairro"].Value<string>())).Replace('-', '_').ToLower();
-                        zebra.printZalmelor(modelo, et);
+                        zebra.printLabel(modelo, et);
                     }
                 }
                 catch (Exception ex)

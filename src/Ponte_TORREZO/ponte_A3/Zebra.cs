@@ -13,7 +13,7 @@ namespace Ponte_A3
 
         // Os campos chegam codificados em hexadecimal (_xx) para ^FH, na codificação Encoding.Default:
         // ^CI28 é UTF-8 e ^CI27 a página 1252 do Windows.
-        public void printZalmelor(string modelo, JObject et)
+        public void printLabel(string modelo, JObject et)
         {
             string etiqueta = "^XA^CI" + (Encoding.Default.CodePage == 65001 ? "28" : "27") + "\r\n";
             etiqueta += "^FO30,30^A0N,40,40^FH^FD" + et["cliente"].Value<string>() + "^FS\r\n";
