@@ -311,8 +311,8 @@ namespace Ponte_A3
                 ImprimeTexto(strItens + "\r\n", "1");
 
                 //imprime Valores
-                float vPRod = dados["xml"]["nota"]["Nfce"]["ICMSTot_vProd"].Value<float>();
-                string vlrProd = formataMoeda(vPRod);
+                float vProd = dados["xml"]["nota"]["Nfce"]["ICMSTot_vProd"].Value<float>();
+                string vlrProd = formataMoeda(vProd);
                 strItens = "VALOR TOTAL".PadRight(48 - vlrProd.Length,' ') + vlrProd + "\r\n";
                 string vldesc = formataMoeda(dados["xml"]["nota"]["Nfce"]["ICMSTot_vDesc"].Value<float>());
                 strItens += "DESCONTOS".PadRight(48 - vldesc.Length, ' ') + vldesc + "\r\n";
@@ -361,8 +361,8 @@ namespace Ponte_A3
 
                 if (dados["xml"]["nota"]["Nfce"]["dest_xNome"].Value<string>() != "" && dados["xml"]["nota"]["Nfce"]["dest_xNome"].Value<string>() !=null)
                 {
-                    string cpf = dados["xml"]["nota"]["Nfce"]["dest_xNome"].Value<string>();
-                    strItens += "NOME".PadRight(48 - cpf.Length, ' ') + cpf + "\r\n";
+                    string nome = dados["xml"]["nota"]["Nfce"]["dest_xNome"].Value<string>();
+                    strItens += "NOME".PadRight(48 - nome.Length, ' ') + nome + "\r\n";
                 }
 
                 ImprimeTexto(strItens + "\r\n", "2", false, false, false, false, 0);
