@@ -263,7 +263,7 @@ namespace Ponte_A3
                 string protocolo = xml.GetElementsByTagName("protNFe").Item(0)["infProt"]["nProt"].InnerText;
                 string emissao_sefaz = xml.GetElementsByTagName("protNFe").Item(0)["infProt"]["dhRecbto"].InnerText;
                 string authNfce = "Prot. Autorização: " + protocolo + " - " + formataData(emissao_sefaz);
-                ImprimeTexto(authNfce.PadLeft(Convert.ToInt32((62 - authNfce.Length) / 2) + authNfce.Length, ' ') + "\r\n\n",
+                ImprimeTexto(authNfce.PadLeft((62 - authNfce.Length) / 2 + authNfce.Length, ' ') + "\r\n\n",
                     "1", false, false, false, false, 1);
                 if (atributos[0].Value.Contains("NFe33"))
                 {
@@ -397,7 +397,7 @@ namespace Ponte_A3
                     pdv_d = dados["xml"]["bancos"]["de"].Value<string>();
                     break;
             }
-            int len = (Convert.ToInt32((48 - tipo.Length) / 2) + tipo.Length);
+            int len = (48 - tipo.Length) / 2 + tipo.Length;
             cabecalho = tipo.PadLeft(len,' ') + "\r\n\n";
             cabecalho += "PDV: " + pdv + "   OPERADOR: " + dados["xml"]["operador"].Value<string>() + "\r\n";
             cabecalho += "OPERAÇÂO: " + tipo + " NO VALOR DE " + dados["xml"]["total"].Value<string>() + " PARA " + pdv_d + "\r\n";
@@ -637,18 +637,18 @@ namespace Ponte_A3
                 uf = ender_dest["UF"].InnerText;
             }
 
-            int len = Convert.ToInt32((26 - doc_dest.Length)/2) + 24;
+            int len = (26 - doc_dest.Length)/2 + 24;
             consumidor += "CNPJ/CPF/ID Estrangeiro:".PadLeft(len, ' ') + doc_dest + "\r\n";
-            len = Convert.ToInt32((50 - nome_dest.Length) / 2) + nome_dest.Length;
+            len = (50 - nome_dest.Length) / 2 + nome_dest.Length;
             consumidor += nome_dest.PadLeft(len, ' ') + "\r\n\n";
             string endereco = logradouro + ", " + number + " - " + complemento;
-            len = Convert.ToInt32((50 - endereco.Length) / 2) + endereco.Length;
+            len = (50 - endereco.Length) / 2 + endereco.Length;
             consumidor += endereco.PadLeft(len, ' ') + "\r\n";
             string cep_bairro = bairro + " - " + formataCEP(cep);
-            len = Convert.ToInt32((50 - cep_bairro.Length) / 2) + cep_bairro.Length;
+            len = (50 - cep_bairro.Length) / 2 + cep_bairro.Length;
             consumidor += cep_bairro.PadLeft(len, ' ') + "\r\n";
             string cidade_uf = cidade + " - " + uf + " Fone/Fax: " + formataFone(telefone);
-            len = Convert.ToInt32((50 - cidade_uf.Length) / 2) + cidade_uf.Length;
+            len = (50 - cidade_uf.Length) / 2 + cidade_uf.Length;
             consumidor += cidade_uf.PadLeft(len, ' ') + "\r\n\n";
 
             ImprimeTexto(consumidor);
